@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 using GardaZo.POD.Logging;
 
-using Ixdara.Common.Testing.Exceptions;
+using static Ixdara.Common.Testing.Exceptions;
 
 namespace Ixdara.Common
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using GardaZo.POD.Exceptions;
 using GardaZo.POD.Logging;
 using EndAccept = GardaZo.POD.Testing.Exceptions.EndAccept;
 using BeginAccept = GardaZo.POD.Testing.Exceptions.BeginAccept;

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using GardaZo.POD.Exceptions;
 using GardaZo.POD.Logging;
 
 namespace GardaZo.POD.Net.UDP
