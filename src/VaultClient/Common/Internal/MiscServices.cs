@@ -1,3 +1,5 @@
+using System;
+using GardaZo.POD.Logging;
 using Ixdara.Vault.Common;
 
 namespace Ixdara.Vault.Common.Internal
@@ -10,7 +12,32 @@ namespace Ixdara.Vault.Common.Internal
 		public static void EnableConsoleLogging(bool enabled)
 		{
 			ConsoleLoggingEnabled = enabled;
+			if (enabled)
+			{
+				LogStream.Default.RegisterAppender(consoleAppender_);
+				LogStream.POD.RegisterAppender(consoleAppender_);
+			}
+			else
+			{
+				LogStream.Default.DeregisterAppender(consoleAppender_);
+				LogStream.POD.DeregisterAppender(consoleAppender_);
+			}
 		}
+
+		/// <summary>
+		/// Writes each event to the console, one line each.
+		/// </summary>
+		private class ConsoleAppender : AppenderBase
+		{
+			private IEventFormatter formatter_ = new FastFormatter();
+
+			protected override void OnAppend(LogEvent theEvent)
+			{
+				Console.WriteLine(formatter_.Format(theEvent));
+			}
+		}
+
+		private static ConsoleAppender consoleAppender_ = new ConsoleAppender();
 
 		private static bool consoleLoggingEnabled_ = false;
 		public static bool ConsoleLoggingEnabled
