@@ -27,9 +27,9 @@ namespace Ixdara.Vault.Common.Internal
             string timeStampString = String.Format("{0:0000}{1:00}{2:00}-{3:00}{4:00}{5:00}",
                 timeStamp.Year, timeStamp.Month, timeStamp.Day, timeStamp.Hour, timeStamp.Minute,
                 timeStamp.Second);
-            string versionDir = Path.Combine(GetLaneRoot(laneID), "Adapter\\Versions\\" + timeStampString);
+            string versionDir = Path.Combine(GetLaneRoot(laneID), "Adapter", "Versions", timeStampString);
             string execPath = Path.Combine(GetLaneRoot(laneID), 
-                "Adapter\\Versions\\" + timeStampString + "\\Zalledex.Vault.Adapter.exe");
+                "Adapter", "Versions", timeStampString, "Zalledex.Vault.Adapter.exe");
             if(!Directory.Exists(versionDir))
             {
                 Directory.CreateDirectory(versionDir);
@@ -41,7 +41,7 @@ namespace Ixdara.Vault.Common.Internal
                 UInt32 crc = CRC32.Compute(executableBuffer);
                 string strToWrite = crc.ToString() + timeStampString;
                 using(FileStream stream = File.Create(Path.Combine(GetLaneRoot(laneID), 
-                    "Adapter\\Versions\\" + timeStampString + "\\Zalledex.Vault.Utils2.dll")))
+                    "Adapter", "Versions", timeStampString, "Zalledex.Vault.Utils2.dll")))
                 {
                     SHA1CryptoServiceProvider cryptoService = new SHA1CryptoServiceProvider();
                     GardaZo.POD.ByteArray hash = new GardaZo.POD.ByteArray(
@@ -66,7 +66,7 @@ namespace Ixdara.Vault.Common.Internal
         [Obsolete]
         public static bool IsAdapterAvailable(string laneID)
         {
-            string adapterFolder = Path.Combine(GetLaneRoot(laneID), "Adapter\\Versions");
+            string adapterFolder = Path.Combine(GetLaneRoot(laneID), "Adapter", "Versions");
             if(Directory.Exists(adapterFolder))
             {
                 List<string> subDirs = new List<string>(Directory.GetDirectories(adapterFolder));
@@ -102,8 +102,8 @@ namespace Ixdara.Vault.Common.Internal
                 string localLaneID = LaneServices.RemoveInvalidChars(laneID);
                 string adapterDirectory = Path.GetDirectoryName(adapter);
                 string adapterUtilsPath = Path.Combine(adapterDirectory, "Zalledex.Vault.Utils2.dll");
-                string newAdapterDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Vault\" +
-                    localLaneID + @"\Temp\Adapter\Versions\" + versionName);
+                string newAdapterDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Vault",
+                    localLaneID, "Temp", "Adapter", "Versions", versionName);
                 string newAdapter = Path.Combine(newAdapterDirectory, Path.GetFileName(adapter));
                 string newAdapterUtils = Path.Combine(newAdapterDirectory, Path.GetFileName(adapterUtilsPath));
 
@@ -135,7 +135,7 @@ namespace Ixdara.Vault.Common.Internal
 
         private static string InternalGetLatestAdapterPath(string laneID)
         {
-            string adapterFolder = Path.Combine(GetLaneRoot(laneID), "Adapter\\Versions");
+            string adapterFolder = Path.Combine(GetLaneRoot(laneID), "Adapter", "Versions");
             if (Directory.Exists(adapterFolder))
             {
                 List<string> subDirs = new List<string>(Directory.GetDirectories(adapterFolder));
@@ -169,7 +169,7 @@ namespace Ixdara.Vault.Common.Internal
         /// <exception cref="System.IO.FileNotFoundException">Thrown if no adapter is available.</exception>
         public static DateTime GetLatestAdapterTimestamp(string laneID)
         {
-            string adapterFolder = Path.Combine(GetLaneRoot(laneID), "Adapter\\Versions");
+            string adapterFolder = Path.Combine(GetLaneRoot(laneID), "Adapter", "Versions");
             if (Directory.Exists(adapterFolder))
             {
                 List<string> subDirs = new List<string>(Directory.GetDirectories(adapterFolder));
@@ -204,7 +204,7 @@ namespace Ixdara.Vault.Common.Internal
         public static void CreateLaneDirectoryStructure(string laneID)
         {
             string root = GetLaneRoot(laneID);
-            string adapterFolder = Path.Combine(root, "Adapter\\Versions");
+            string adapterFolder = Path.Combine(root, "Adapter", "Versions");
             string configFolder = Path.Combine(root, "Configuration");
             string dataFolder = Path.Combine(root, "Data");
             string logsFolder = Path.Combine(root, "Logs");
@@ -261,13 +261,13 @@ namespace Ixdara.Vault.Common.Internal
 
         private static string GetRedirectFile()
         {
-            string defaultLaneRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Vault");
+            string defaultLaneRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Vault");
             return Path.Combine(defaultLaneRoot, @"redirect.xml");
         }
 
         private static string GetRoot()
         {
-            string laneRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Vault");
+            string laneRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Vault");
             string redirectFile = GetRedirectFile();
 
             if (File.Exists(redirectFile))
@@ -413,7 +413,7 @@ namespace Ixdara.Vault.Common.Internal
             bool canWrite = false;
             try
             {
-                string testPath = Path.Combine(GetLaneRoot(laneID), "Adapter\\Versions\\___test___");
+                string testPath = Path.Combine(GetLaneRoot(laneID), "Adapter", "Versions", "___test___");
                 if (Directory.Exists(testPath))
                 {
                     Directory.Delete(testPath);

@@ -42,6 +42,8 @@ namespace Ixdara.Vault.POSInterface
         {
             FieldCollection fieldValues = base.GetInputFields();
 
+            fieldValues.SetField(VaultField.TxCurrency, txCurrency_);
+
             int index = 0;
             foreach (CardRestriction item in CardRestrictions)
             {

@@ -3,6 +3,7 @@ namespace Ixdara.Vault.POSInterface.Internal
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Threading;
     using Ixdara.Vault.Common.Internal;
 
     /// <summary>
@@ -22,7 +23,8 @@ namespace Ixdara.Vault.POSInterface.Internal
             process_.StartInfo.WorkingDirectory = Path.GetDirectoryName(path);
             process_.StartInfo.UseShellExecute = false;
             process_.EnableRaisingEvents = true;
-            process_.Exited += (sender, args) => onExitHandler(this, EventArgs.Empty);
+            // not on the event's thread: the handler may dispose this container, which waits for the event
+            process_.Exited += (sender, args) => ThreadPool.QueueUserWorkItem(state => onExitHandler(this, EventArgs.Empty));
             process_.Start();
         }
 

@@ -36,7 +36,8 @@ namespace Ixdara.Vault.POSInterface.Internal
                 {
                     logger_.LogWarning("Adapter ended with an exception - {0}", ex.Message);
                 }
-                onExitHandler(this, EventArgs.Empty);
+                // not on this thread: the handler may dispose this container, which waits for this thread
+                ThreadPool.QueueUserWorkItem(state => onExitHandler(this, EventArgs.Empty));
             });
             thread_.Name = "VaultAdapter";
             thread_.IsBackground = true;
@@ -58,7 +59,7 @@ namespace Ixdara.Vault.POSInterface.Internal
         /// </summary>
         public void Dispose()
         {
-            if (thread_ != null && thread_ != Thread.CurrentThread)
+            if (thread_ != null)
             {
                 thread_.Join(TimeSpan.FromSeconds(5));
             }
