@@ -106,7 +106,7 @@ namespace Ixdara.Common.VXLink
                 parts = new string[2];
                 parts[0] = "PT?";
                 parts[1] = payload.Substring("PT?,".Length,
-                    payload.Length - "PT?,".Length - 1);
+                    payload.Length - "PT?,".Length);
             }
             else if (payload.StartsWith("GR,"))
             {
@@ -128,8 +128,16 @@ namespace Ixdara.Common.VXLink
 
             if (typeMap_.ContainsKey(parts[0]))
             {
-                return (VXLinkMessage)typeMap_[parts[0]].GetConstructor(new Type[]
-                    {typeof(string[])}).Invoke(new object[] {parts});
+                try
+                {
+                    return (VXLinkMessage)typeMap_[parts[0]].GetConstructor(new Type[]
+                        {typeof(string[])}).Invoke(new object[] {parts});
+                }
+                catch (System.Reflection.TargetInvocationException ex)
+                {
+                    // the constructor's own refusal, e.g. "unable to parse message"
+                    throw ex.InnerException;
+                }
             }
             else
             {
