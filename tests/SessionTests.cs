@@ -200,7 +200,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             Assert.Equal(TransactionResult.InvalidTxID, session.CompleteTransaction(unknown));
 
             Assert.Equal("DECLINED", finished.TxInfo.ResultText);
-            Assert.Equal(1, receipts_.Count);
+            Assert.Single(receipts_);
         }
 
         [Fact]
