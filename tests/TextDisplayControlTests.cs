@@ -13,12 +13,18 @@ namespace Ixdara.Vault.POSInterface.Tests
     /// </summary>
     public class TextDisplayControlTests : IDisposable
     {
-        /// <summary>Hands the control keys as the form does when it has the focus.</summary>
+        /// <summary>Hands the focused control a key as the message loop does.</summary>
         private class KeyedTextDisplayControl : TextDisplayControl
         {
+            private const int WM_KEYDOWN = 0x0100;
+
             public void Press(Keys key)
             {
-                OnKeyDown(new KeyEventArgs(key));
+                Message message = Message.Create(Handle, WM_KEYDOWN, (IntPtr)key, IntPtr.Zero);
+                if (PreProcessControlMessage(ref message) != PreProcessControlState.MessageProcessed)
+                {
+                    WndProc(ref message);
+                }
                 Application.DoEvents();
             }
         }
@@ -26,12 +32,15 @@ namespace Ixdara.Vault.POSInterface.Tests
         private readonly Form form_ = new Form();
         private readonly KeyedTextDisplayControl control_ = new KeyedTextDisplayControl();
 
+        /// <summary>The control fills a form smaller than its design size, beside a button.</summary>
         public TextDisplayControlTests()
         {
-            form_.ClientSize = new Size(600, 260);
-            control_.Location = new Point(10, 10);
+            form_.ClientSize = new Size(400, 300);
+            control_.Dock = DockStyle.Fill;
             form_.Controls.Add(control_);
+            form_.Controls.Add(new Button { Text = "OK", Dock = DockStyle.Bottom });
             form_.Show();
+            control_.Focus();
         }
 
         public void Dispose()
@@ -69,7 +78,7 @@ namespace Ixdara.Vault.POSInterface.Tests
         }
 
         [Fact]
-        public void TheScrollPanelShowsOnlyWhenTheTextDoesNotFit()
+        public void TheScrollPanelShowsAtTheRightEdgeOnlyWhenTheTextDoesNotFit()
         {
             Control scrollPanel = control_.Controls[0];
 
@@ -78,6 +87,8 @@ namespace Ixdara.Vault.POSInterface.Tests
 
             Display(Lines(30));
             Assert.True(scrollPanel.Visible);
+            Assert.True(control_.ClientRectangle.Contains(scrollPanel.Bounds), scrollPanel.Bounds.ToString());
+            Assert.True(scrollPanel.Right >= control_.ClientSize.Width - 4, scrollPanel.Bounds.ToString());
         }
 
         [Fact]

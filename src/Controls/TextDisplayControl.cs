@@ -180,6 +180,8 @@ namespace Ixdara.Common.Controls
             }
             else
             {
+                scrollPanel_.Bounds = new Rectangle(this.ClientSize.Width - scrollPanel_.Width - 2, 2,
+                    scrollPanel_.Width, this.ClientSize.Height - 4);
                 scrollPanel_.Visible = true;
                 this.TabStop = true;
 
@@ -262,6 +264,18 @@ namespace Ixdara.Common.Controls
                 AdjustPosition(this.ClientSize.Height / 4);
                 this.Invalidate();
             }
+        }
+
+        /// <summary>
+        /// Up and Down scroll the text, so they come to this control rather than move the focus.
+        /// </summary>
+        protected override bool IsInputKey(Keys keyData)
+        {
+            if (keyData == Keys.Up || keyData == Keys.Down)
+            {
+                return true;
+            }
+            return base.IsInputKey(keyData);
         }
 
         private void TextDisplayControl_FocusChange(object sender, EventArgs e)
