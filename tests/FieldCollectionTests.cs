@@ -30,6 +30,19 @@ namespace Ixdara.Vault.POSInterface.Tests
             return stream.ToArray();
         }
 
+        /// <summary>
+        /// A stream that gives one byte a read, as a network stream may.
+        /// </summary>
+        private class OneByteAReadStream : MemoryStream
+        {
+            public OneByteAReadStream(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 1));
+            }
+        }
+
         [Fact]
         public void EveryFieldTypeReadsBackEqual()
         {
@@ -40,6 +53,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             Assert.Equal(fields, read);
             Assert.Null(read.GetField<SaleItem>("PlainItem").ProductCode);
             Assert.Equal("2.50", read.GetField<decimal>("Scaled").ToString(CultureInfo.InvariantCulture));
+            Assert.Equal(fields, new FieldCollection(new OneByteAReadStream(ToBytes(fields))));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -25,6 +26,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             Assert.Equal(new ByteArray(new byte[] { 0xEE, 0xFF, 0xFF, 0x00 }), target);
             Assert.True(target.Equals(new byte[] { 0xEE, 0xFF, 0xFF, 0x00 }));
             Assert.False(target.Equals(new ByteArray(new byte[] { 0xEE, 0xFF, 0xFF })));
+            Assert.Contains(new ByteArray(new byte[] { 0xEE, 0xFF, 0xFF, 0x00 }), new HashSet<ByteArray> { target });
         }
 
         [Fact]

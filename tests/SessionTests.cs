@@ -247,9 +247,12 @@ namespace Ixdara.Vault.POSInterface.Tests
             VaultSessionEx session = VaultSessionEx.GetCachedSession(POS, lane_, Print, null);
 
             Assert.Same(session, VaultSessionEx.GetCachedSession(POS, lane_, Print, null));
+            session.Dispose();
+            VaultSessionEx reopened = VaultSessionEx.GetCachedSession(POS, lane_, Print, null);
+            Assert.NotSame(session, reopened);
             VaultSessionEx.CloseAllCachedSessions();
 
-            Assert.Throws<InvalidOperationException>(() => session.ExecuteTransaction(new CashOutTransaction("K1", 1m)));
+            Assert.Throws<InvalidOperationException>(() => reopened.ExecuteTransaction(new CashOutTransaction("K1", 1m)));
         }
 
         [Fact]

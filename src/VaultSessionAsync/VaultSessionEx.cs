@@ -336,7 +336,7 @@ namespace Ixdara.Vault.POSInterface
 				    session = null; }
 					else
 					{ logger_.LogDebug("Created cached session for '{0}'", key);
-					  cachedSessions_.Add(key, session); }}}
+					  cachedSessions_[key] = session; }}}
 			return session; }
 
 		public static void CloseAllCachedSessions()

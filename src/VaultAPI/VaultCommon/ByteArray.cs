@@ -116,7 +116,9 @@ namespace GardaZo.POD
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			int hash = buffer_.Length;
+			foreach (byte b in buffer_) hash = hash * 31 + b;
+			return hash;
 		}
 
 

@@ -318,14 +318,14 @@ namespace Ixdara.Vault.Common
 		private void ReadField(Stream stream)
 		{
 			ByteArray tmp = new ByteArray(1 + 2 + 2);
-			int count = stream.Read(tmp.Bytes, 0, 1+2+2);
+			int count = ReadFully(stream, tmp.Bytes, 1+2+2);
 			if (count == 1+2+2)
 			{
 				byte type = tmp[0];
 				long nameLen = IntegerEncoder.Decode(tmp.SubArray(1,2), 2, NumberEncoding.MSB);
 				long dataLen = IntegerEncoder.Decode(tmp.SubArray(3,2), 2, NumberEncoding.MSB);
 				ByteArray data = new ByteArray((int)(nameLen + dataLen));
-				if (stream.Read(data.Bytes, 0, data.Count) == data.Count)
+				if (ReadFully(stream, data.Bytes, data.Count) == data.Count)
 				{
 					AddField(type, data.SubArray(0, (int)nameLen), data.SubArray((int)nameLen, (int)dataLen));
 				}
@@ -338,6 +338,20 @@ namespace Ixdara.Vault.Common
 			{
 				throw new ArgumentException("stream does not contain a valid Field Collection");
 			}
+		}
+
+		/// <summary>
+		/// Reads from a stream until count bytes are read or the stream ends.
+		/// </summary>
+		/// <returns>the number of bytes read</returns>
+		private static int ReadFully(Stream stream, byte[] buffer, int count)
+		{
+			int total = 0, read;
+			while (total < count && (read = stream.Read(buffer, total, count - total)) > 0)
+			{
+				total += read;
+			}
+			return total;
 		}
 
 		/// <summary>
@@ -530,8 +544,7 @@ namespace Ixdara.Vault.Common
 		private void InitFromStream(Stream stream)
 		{
 			ByteArray b = new ByteArray(2);
-			stream.Read(b.Bytes, 0, 2);
-			if (b.Count == 2)
+			if (ReadFully(stream, b.Bytes, 2) == 2)
 			{
 				long items = IntegerEncoder.Decode(b, 2, NumberEncoding.MSB);
 				for (int i=0; i<items; ++i)
