@@ -96,16 +96,14 @@ namespace Ixdara.Common
 
         public static bool IsPresent(string name, string directory)
         {
-            bool resultBool = false;
-            string resultString = Path.Combine(directory, name + ".dat");
+            string path = Path.Combine(directory, name + ".dat");
 
-            if (!File.Exists(resultString))
+            if (!File.Exists(path))
             {
-                resultString = Path.Combine(directory, name + ".tmp");
+                path = Path.Combine(directory, name + ".tmp");
             }
-            resultBool = File.Exists(resultString);
 
-            return resultBool;
+            return File.Exists(path);
         }
 
         public IPersistentStoreTransaction<T> CreateTransaction()

@@ -44,8 +44,8 @@ namespace Ixdara.Vault.Common
             bool result = false;
             if(pan.Length >= prefix_.Length)
             {
-                string docPrefix = pan.Substring(0, prefix_.Length);
-                result = (docPrefix == prefix_);
+                string panPrefix = pan.Substring(0, prefix_.Length);
+                result = (panPrefix == prefix_);
             }
             return result;
         }

@@ -317,13 +317,13 @@ namespace Ixdara.Vault.Common
 		/// field data.</exception>
 		private void ReadField(Stream stream)
 		{
-			ByteArray tmp = new ByteArray(1 + 2 + 2);
-			int count = ReadFully(stream, tmp.Bytes, 1+2+2);
+			ByteArray header = new ByteArray(1 + 2 + 2);
+			int count = ReadFully(stream, header.Bytes, 1+2+2);
 			if (count == 1+2+2)
 			{
-				byte type = tmp[0];
-				long nameLen = IntegerEncoder.Decode(tmp.SubArray(1,2), 2, NumberEncoding.MSB);
-				long dataLen = IntegerEncoder.Decode(tmp.SubArray(3,2), 2, NumberEncoding.MSB);
+				byte type = header[0];
+				long nameLen = IntegerEncoder.Decode(header.SubArray(1,2), 2, NumberEncoding.MSB);
+				long dataLen = IntegerEncoder.Decode(header.SubArray(3,2), 2, NumberEncoding.MSB);
 				ByteArray data = new ByteArray((int)(nameLen + dataLen));
 				if (ReadFully(stream, data.Bytes, data.Count) == data.Count)
 				{

@@ -401,9 +401,9 @@ namespace Ixdara.Vault.Common.Internal
         public static string RemoveInvalidChars(string name)
         {
             char[] invalid = Path.GetInvalidPathChars();
-            foreach (char badIntBadChar in invalid)
+            foreach (char invalidChar in invalid)
             {
-                name = name.Replace(new string(badIntBadChar, 1), "");
+                name = name.Replace(new string(invalidChar, 1), "");
             }
             return name;
         }

@@ -21,12 +21,12 @@ namespace Ixdara.Vault.Common.Internal
 			return result;
 		}
 
-		public static bool IsPOSIDValid(string posIndentifier)
+		public static bool IsPOSIDValid(string posIdentifier)
 		{
 			bool result = true;
-			if (posIndentifier != null)
+			if (posIdentifier != null)
 			{
-				if (RemoveWhitespaceAndTruncate(posIndentifier, 8+1).Length > 8)
+				if (RemoveWhitespaceAndTruncate(posIdentifier, 8+1).Length > 8)
 				{
 					result = false;
 				}
@@ -45,12 +45,12 @@ namespace Ixdara.Vault.Common.Internal
 			return result;
 		}
 
-		public static bool IsLaneIDValid(string laneIndentifier)
+		public static bool IsLaneIDValid(string laneIdentifier)
 		{
 			bool result = true;
-			if (laneIndentifier != null)
+			if (laneIdentifier != null)
 			{
-				if (RemoveWhitespaceAndTruncate(laneIndentifier, 40+1).Length > 40)
+				if (RemoveWhitespaceAndTruncate(laneIdentifier, 40+1).Length > 40)
 				{
 					result = false;
 				}

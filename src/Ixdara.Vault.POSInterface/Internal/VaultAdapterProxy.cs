@@ -313,7 +313,7 @@ namespace Ixdara.Vault.POSInterface.Internal
         {
             using (socket)
             {
-                ByteArray cardPrefixBytes = new ByteArray();
+                ByteArray printBytes = new ByteArray();
                 PrintType printType = PrintType.Unspecified;
                 TransactionResult result = TransactionResult.SystemFailure;
                 string cardPrefix = null;
@@ -337,11 +337,11 @@ namespace Ixdara.Vault.POSInterface.Internal
                         int bytesRead = socket.Read(buffer, 0, 1, 4096, TimeSpan.FromSeconds(0.25));
                         if (bytesRead > 0)
                         {
-                            cardPrefixBytes.Append(buffer.SubArray(0, bytesRead));
+                            printBytes.Append(buffer.SubArray(0, bytesRead));
                         }
                     }
 
-                    string printText = StringEncoder.Decode(cardPrefixBytes, System.Text.Encoding.UTF8);
+                    string printText = StringEncoder.Decode(printBytes, System.Text.Encoding.UTF8);
                     if (printText.Length > 0)
                     {
                         if (Print(printText, printType, result, cardPrefix))
