@@ -79,8 +79,7 @@ namespace Ixdara.Vault.Common
         /// <returns>String representation of the object.</returns>
         public override string ToString()
         {
-            string str = string.Format("{0}{1}", currencyCode_, amount_);
-            return str;
+            return string.Format("{0}{1}", currencyCode_, amount_);
         }
 
         public override int GetHashCode()

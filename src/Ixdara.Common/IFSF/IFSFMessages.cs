@@ -634,7 +634,7 @@ namespace Ixdara.Common.IFSF
                 uint actualCRC = CRC32.Compute(info.Block.Bytes);
                 if (info.Block.Count != size)
                     throw new ApplicationException("invalid block data - size mismatch");
-                if (crc != null && (uint)crc != actualCRC)
+                if (crc != null && crc != actualCRC)
                     throw new ApplicationException("invalid block data - CRC mismatch");
 
                 return info;

@@ -47,8 +47,7 @@ namespace Ixdara.Common.VXLink
                 throw new InvalidVXLinkMessageException("Incorrect Header Identifier");
             }
 
-            int payloadSize = (int)IntegerEncoder.Decode(header.SubArray(2,2), 2, NumberEncoding.MSB) + 1;
-            return payloadSize;
+            return (int)IntegerEncoder.Decode(header.SubArray(2,2), 2, NumberEncoding.MSB) + 1;
         }
 
         public abstract string GetPayload();
@@ -62,15 +61,15 @@ namespace Ixdara.Common.VXLink
             buffer[0] = (byte)'V';
             buffer[1] = (byte)'2';
 
-            ByteArray tempBytes = IntegerEncoder.Encode(payload.Length, 2, NumberEncoding.MSB);
-            buffer[2] = tempBytes[0];
-            buffer[3] = tempBytes[1];
+            ByteArray lengthBytes = IntegerEncoder.Encode(payload.Length, 2, NumberEncoding.MSB);
+            buffer[2] = lengthBytes[0];
+            buffer[3] = lengthBytes[1];
 
-            Encoding.ASCII.GetBytes(payload,0,payload.Length, buffer.Bytes, 4);
+            Encoding.ASCII.GetBytes(payload,0,payload.Length, buffer.Bytes, HeaderSize);
 
             for (int i = 0; i < payload.Length; ++i)
             {
-                lrc ^= buffer[4 + i];
+                lrc ^= buffer[HeaderSize + i];
             }
 
             buffer[buffer.Count - 1] = lrc;

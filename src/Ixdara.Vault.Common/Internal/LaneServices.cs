@@ -508,20 +508,16 @@ namespace Ixdara.Vault.Common.Internal
 
         private static string GetDynamicConfigPath(string laneID, string posID)
         {
-            string configPath = null;
             string configDir = GetLaneConfigDirectory(laneID);
             string configFile = RemoveInvalidChars("POS." + posID + ".Dynamic.xml");
-            configPath = Path.Combine(configDir, configFile);
-            return configPath;
+            return Path.Combine(configDir, configFile);
         }
 
         private static string GetStaticConfigPath(string laneID, string posID)
         {
-            string configPath = null;
             string configDir = GetLaneConfigDirectory(laneID);
             string configFile = RemoveInvalidChars("POS." + posID + ".Static.xml");
-            configPath = Path.Combine(configDir, configFile);
-            return configPath;
+            return Path.Combine(configDir, configFile);
         }
 
         #endregion

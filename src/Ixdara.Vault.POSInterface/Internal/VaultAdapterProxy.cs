@@ -76,8 +76,7 @@ namespace Ixdara.Vault.POSInterface.Internal
             bool result = false;
 
             // first wait for the channel to become available
-            DateTime now = RealTimeClock.UtcNow;
-            DateTime timeout = now.AddSeconds(15);
+            DateTime timeout = RealTimeClock.UtcNow.AddSeconds(15);
 
             while (sessionChannel_ == null && RealTimeClock.UtcNow < timeout)
             {
@@ -300,7 +299,7 @@ namespace Ixdara.Vault.POSInterface.Internal
                         break;
 
                     default:
-                        logger_.LogError("Unrecognised indicator byte - {0}", (((int)resultBytes[0])));
+                        logger_.LogError("Unrecognised indicator byte - {0}", resultBytes[0]);
                         socket.Dispose();
                         break;
                 }

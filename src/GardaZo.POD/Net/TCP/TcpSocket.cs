@@ -868,7 +868,7 @@ namespace GardaZo.POD.Net.TCP
 		/// </summary>
 		public System.IO.Stream GetFrameworkStream()
 		{
-			return new FrameworkStream(this as IStream);
+			return new FrameworkStream(this);
 		}
 		#endregion
 		#endregion // Read methods
