@@ -12,9 +12,9 @@ namespace Ixdara.Vault.POSInterface
 		}
 
     public CardInfo(FieldCollection outputFields)
-		{ PAN      = outputFields.GetField<string>("CardPAN"    , null);
-		  ExpiryDate = outputFields.GetField<string>("CardExpiry" , null);
-		  CardType = outputFields.GetField<string>("CardType"   , null); }
+		{ PAN      = outputFields.GetField<string>(VaultField.CardPAN, null);
+		  ExpiryDate = outputFields.GetField<string>(VaultField.CardExpiry, null);
+		  CardType = outputFields.GetField<string>(VaultField.CardType, null); }
 
 		#region Properties
 

@@ -18,7 +18,7 @@ namespace Ixdara.Vault.POSInterface
         {
             base.SetOutputFields(outputFields);
 
-            Track2Data = outputFields.GetField<string>("Track2Data", null);
+            Track2Data = outputFields.GetField<string>(VaultField.Track2Data, null);
         }
 
         public string Track2Data { get; private set; }

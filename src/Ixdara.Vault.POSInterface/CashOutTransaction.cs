@@ -17,7 +17,7 @@ namespace Ixdara.Vault.POSInterface
         {
             Common.FieldCollection fieldValues = base.GetInputFields();
 
-            fieldValues.SetField("CashAmount", CashOutAmount);
+            fieldValues.SetField(Common.VaultField.CashAmount, CashOutAmount);
 
             return fieldValues;
         }

@@ -49,7 +49,7 @@ namespace Ixdara.Vault.POSInterface
             {
                 string serialized = string.Format("{0}:{1}", item.CardPrefix, item.TransactionType);
 
-                fieldValues.SetField(string.Format("{0}.{1}", "CardRestriction", index), serialized);
+                fieldValues.SetField(string.Format("{0}.{1}", VaultField.CardRestriction, index), serialized);
                 index++;
             }
 
@@ -63,9 +63,9 @@ namespace Ixdara.Vault.POSInterface
             TxInfo = new TransactionInfo(outputFields);
             CardInfo = new CardInfo(outputFields);
 
-            if (outputFields.HasField("CardRestrictionIndex"))
+            if (outputFields.HasField(VaultField.CardRestrictionIndex))
             {
-                int index = outputFields.GetField<int>("CardRestrictionIndex");
+                int index = outputFields.GetField<int>(VaultField.CardRestrictionIndex);
                 CardRestrictionApplied = CardRestrictions[index];
             }
         }

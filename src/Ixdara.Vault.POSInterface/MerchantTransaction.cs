@@ -33,7 +33,7 @@ namespace Ixdara.Vault.POSInterface
 
             if (merchantIndex_ != 0)
             {
-                fieldValues.SetField("MerchantIndex", merchantIndex_);
+                fieldValues.SetField(Common.VaultField.MerchantIndex, merchantIndex_);
             }
 
             return fieldValues;

@@ -33,12 +33,12 @@ namespace Ixdara.Vault.POSInterface
                 totalAmount += item.TotalAmount;
             }
 
-            fieldValues.SetField("TotalAmount", totalAmount);
+            fieldValues.SetField(VaultField.SaleAmount, totalAmount);
 
             int index = 1;
             foreach (SaleItem item in SaleItems)
             {
-                fieldValues.SetField("SaleItem-" + index, item);
+                fieldValues.SetField(VaultField.SaleItem + index, item);
                 index++;
             }
 

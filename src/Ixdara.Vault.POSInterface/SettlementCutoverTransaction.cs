@@ -17,7 +17,7 @@ namespace Ixdara.Vault.POSInterface
         {
             base.SetOutputFields(outputFields);
 
-            SettlementReceipt = outputFields.GetField<string>("ReceiptImage", null);
+            SettlementReceipt = outputFields.GetField<string>(Common.VaultField.ReceiptImage, null);
         }
 
         public string SettlementReceipt { get; private set; }

@@ -18,7 +18,7 @@ namespace Ixdara.Vault.POSInterface
         {
             base.SetOutputFields(outputFields);
 
-            Receipt = outputFields.GetField<string>("ReceiptImage", null);
+            Receipt = outputFields.GetField<string>(Common.VaultField.ReceiptImage, null);
         }
 
         public string Receipt { get; private set; }

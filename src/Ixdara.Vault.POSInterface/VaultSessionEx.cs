@@ -150,8 +150,8 @@ namespace Ixdara.Vault.POSInterface
 					if (outputFields != null)
 					{ // We (may) have a result!
             TransactionResult result = TransactionResult.Unknown;
-            if (outputFields.HasField("Result"))
-            { try { result = (TransactionResult)Enum.Parse(typeof(TransactionResult), outputFields.GetField<string>("Result")); }
+            if (outputFields.HasField(VaultField.Result))
+            { try { result = (TransactionResult)Enum.Parse(typeof(TransactionResult), outputFields.GetField<string>(VaultField.Result)); }
               catch {} }
 					  transaction_.SetOutputFields(outputFields);
 

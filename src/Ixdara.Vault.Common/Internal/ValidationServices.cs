@@ -12,11 +12,11 @@ namespace Ixdara.Vault.Common.Internal
 	{
 		public static string NormalisePOSID(string posIdentifier)
 		{
-			string result = "default";
+			string result = AdapterArguments.DefaultPOSID;
 			if (posIdentifier != null)
 			{
 				result = RemoveWhitespaceAndTruncate(posIdentifier, 8);
-				if (result.Length == 0) result = "default";
+				if (result.Length == 0) result = AdapterArguments.DefaultPOSID;
 			}
 			return result;
 		}
