@@ -20,6 +20,8 @@ namespace Ixdara.Vault.POSInterface.Tests
             fields.SetField("PlainItem", SaleItem.GeneralGoodsAndServices(7.25m));
             fields.SetField("Decimal", -79228162514264337593543950335m);
             fields.SetField("Scaled", 2.50m);
+            fields.SetField("NoItem", (SaleItem)null);
+            fields.SetField("NoAmount", (CurrencyAmount)null);
             return fields;
         }
 
@@ -72,6 +74,11 @@ namespace Ixdara.Vault.POSInterface.Tests
             Assert.NotEqual(additional, fields);
             additional.SetField("TxID", "A");
             Assert.Equal(additional, fields);
+            FieldCollection reordered = new FieldCollection();
+            reordered.SetField("CashAmount", 5.0m);
+            reordered.SetField("TxID", "A");
+            Assert.Equal(fields, reordered);
+            Assert.Equal(fields.GetHashCode(), reordered.GetHashCode());
         }
 
         [Fact]
@@ -85,6 +92,9 @@ namespace Ixdara.Vault.POSInterface.Tests
 
             Assert.Throws<ArgumentException>(() => new FieldCollection(new MemoryStream(truncated)));
             Assert.Throws<ArgumentException>(() => new FieldCollection(new MemoryStream(unknownType)));
+            FieldCollection tooLong = new FieldCollection();
+            tooLong.SetField("Text", new string('x', 32768));
+            Assert.Throws<ArgumentException>(() => ToBytes(tooLong));
         }
     }
 }

@@ -110,6 +110,9 @@ namespace Ixdara.Vault.POSInterface.Tests
             Assert.Equal(1, info.TotalBlocks);
             Assert.Equal(new ByteArray(file), info.Block);
             Assert.IsType<IFSFFileUploadResponse>(IFSFDeviceResponse.Parse(Xml(received.GenerateResponse(IFSFResult.Success))));
+            IFSFFileUploadRequest noCRC = new IFSFFileUploadRequest("Output", "POS1", "21", "1");
+            noCRC.BlockInfo = new BlockInfo { Filename = "journal.dat", FileSize = file.Length, TotalBlocks = 1, Block = new ByteArray(file) };
+            Assert.Null(((IFSFFileUploadRequest)IFSFDeviceRequest.Parse(Xml(noCRC))).BlockInfo.FileCRC);
 
             XmlDocument document = Xml(request);
             XmlElement block = (XmlElement)document.SelectSingleNode("//Block");

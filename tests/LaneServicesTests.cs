@@ -30,6 +30,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             config.SetWindowPOS(10, 20);
             config.SetWindowSize(true);
             config.SetAcknowledgements(true, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5));
+            config.SetSerialPrinter("COM1", 9600, Parity.None, 8, StopBits.One, true, null);
             config.SetSerialPrinter("COM2", 9600, Parity.None, 8, StopBits.One, true, new VaultPrinterControlCodes());
             SessionConfiguration windowsPrinter = new SessionConfiguration();
             windowsPrinter.SetWindowsPrinter(null, 3, 4);

@@ -94,8 +94,11 @@ namespace Ixdara.Vault.POSInterface.Tests
             string old = Path.Combine(directory_, "pos-20200101-0.log.txt");
             string recent = Path.Combine(directory_, "pos-20200102-0.log.txt");
             File.WriteAllText(old, "old");
+            string otherLog = Path.Combine(directory_, "adapter-20200101-0.log.txt");
             File.WriteAllText(recent, "recent");
+            File.WriteAllText(otherLog, "other");
             File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-8));
+            File.SetLastWriteTimeUtc(otherLog, DateTime.UtcNow.AddDays(-8));
             File.SetLastWriteTimeUtc(recent, DateTime.UtcNow.AddDays(-6));
 
             TextFileAppender appender = new TextFileAppender(directory_, "pos", TimeSpan.FromDays(7));
@@ -104,6 +107,7 @@ namespace Ixdara.Vault.POSInterface.Tests
 
             Assert.False(File.Exists(old));
             Assert.True(File.Exists(recent));
+            Assert.True(File.Exists(otherLog));
         }
 
         [Fact]

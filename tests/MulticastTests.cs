@@ -37,6 +37,8 @@ namespace Ixdara.Vault.POSInterface.Tests
             sender_.Broadcast(new ByteArray(new byte[] { 1, 2, 3 }));
 
             Assert.Equal(new ByteArray(new byte[] { 1, 2, 3 }), receiver_.Read(100, TimeSpan.FromSeconds(5)));
+            sender_.Broadcast(new ByteArray(new byte[] { 1, 2, 3, 4, 5, 6 }));
+            Assert.Equal(new ByteArray(new byte[] { 1, 2, 3, 4 }), receiver_.Read(4, TimeSpan.FromSeconds(5)));
         }
 
         [Fact]

@@ -82,6 +82,12 @@ namespace Ixdara.Vault.POSInterface.Tests
                 Assert.Throws<InvalidOperationException>(() => store.CreateTransaction(true));
                 Assert.Throws<InvalidOperationException>(() => store.CreateTransaction());
             }
+            using (PersistentStore<Counter> store = new PersistentStore<Counter>("counter", directory_))
+            using (IPersistentStoreTransaction<Counter> transaction = store.CreateTransaction())
+            {
+                transaction.Commit();
+                Assert.Throws<InvalidOperationException>(() => transaction.Commit());
+            }
         }
 
         [Theory]
@@ -93,14 +99,25 @@ namespace Ixdara.Vault.POSInterface.Tests
             ExceptionSimulator simulator = savePoint == 1 ? Ixdara.Common.Testing.Exceptions.PersistentStoreSavePoint1
                 : savePoint == 2 ? Ixdara.Common.Testing.Exceptions.PersistentStoreSavePoint2 : Ixdara.Common.Testing.Exceptions.PersistentStoreSavePoint3;
             Save(5);
-            simulator.Armed = true;
-            try
+            using (PersistentStore<Counter> store = new PersistentStore<Counter>("counter", directory_))
             {
-                Assert.Throws<UnauthorizedAccessException>(() => Save(6));
-            }
-            finally
-            {
-                simulator.Armed = false;
+                simulator.Armed = true;
+                try
+                {
+                    using (IPersistentStoreTransaction<Counter> transaction = store.CreateTransaction())
+                    {
+                        transaction.Root = new Counter { Value = 6 };
+                        Assert.Throws<UnauthorizedAccessException>(() => transaction.Commit());
+                    }
+                }
+                finally
+                {
+                    simulator.Armed = false;
+                }
+                using (IPersistentStoreTransaction<Counter> transaction = store.CreateTransaction(true))
+                {
+                    Assert.Equal(recovered, transaction.Root.Value);
+                }
             }
 
             Assert.Equal(recovered, Load());

@@ -16,6 +16,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             Assert.False(restriction.Matches("4564"));
             Assert.False(restriction.Matches("5564456445644564"));
             Assert.True(new CardRestriction("4", PermittedTransactionType.Any).Matches("4111"));
+            Assert.True(new CardRestriction(" 4564 ", PermittedTransactionType.Any).Matches("4564456445644564"));
             Assert.Throws<ArgumentException>(() => new CardRestriction("4564456", PermittedTransactionType.Any));
             Assert.Throws<ArgumentException>(() => new CardRestriction(" ", PermittedTransactionType.Any));
         }

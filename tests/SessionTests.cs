@@ -58,6 +58,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             VaultSessionEx session = Open();
 
             Assert.True(File.Exists(LaneServices.GetLatestAdapterPath(lane_)));
+            Assert.Throws<InvalidOperationException>(() => session.Open(POS, lane_, Print));
             Assert.Equal(TransactionResult.Success, session.ExecuteTransaction(new CashOutTransaction("T1", 10m)));
         }
 

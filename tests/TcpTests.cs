@@ -131,6 +131,7 @@ namespace Ixdara.Vault.POSInterface.Tests
             serverStream.Write(new byte[] { 5, 6 }, 0, 2);
             Assert.Equal(2, clientStream.EndRead(read));
             Assert.Equal(new byte[] { 5, 6, 0, 0 }, buffer);
+            Assert.Equal(Timeout.Infinite, clientStream.ReadTimeout);
         }
 
         [Fact]
@@ -139,6 +140,30 @@ namespace Ixdara.Vault.POSInterface.Tests
             int port = listener_.Address.Port;
 
             listener_.Dispose();
+
+            Assert.Throws<SocketException>(() => new TcpSocket().Connect("127.0.0.1", port));
+        }
+
+        [Fact]
+        public void AListenerDisposedBeforeItsRestartStaysClosed()
+        {
+            int port = listener_.Address.Port;
+            FailureAppender appender = new FailureAppender();
+            LogStream.POD.RegisterAppender(appender);
+            GardaZo.POD.Testing.Exceptions.EndAccept.Simulator.Armed = true;
+            try
+            {
+                Connect();
+                Assert.True(appender.Logged.WaitOne(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                GardaZo.POD.Testing.Exceptions.EndAccept.Simulator.Armed = false;
+                LogStream.POD.DeregisterAppender(appender);
+            }
+
+            listener_.Dispose();
+            Thread.Sleep(TimeSpan.FromSeconds(4));
 
             Assert.Throws<SocketException>(() => new TcpSocket().Connect("127.0.0.1", port));
         }

@@ -5,6 +5,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 using GardaZo.POD.Logging;
 
@@ -19,11 +20,11 @@ namespace Ixdara.Common
     internal sealed class TypeNameBinder : SerializationBinder
     {
         private static Assembly[] assemblies_;
-        private static Dictionary<string, Type> types_;
+        private static ConcurrentDictionary<string, Type> types_;
 
         static TypeNameBinder()
         {
-            types_ = new Dictionary<string, Type>();
+            types_ = new ConcurrentDictionary<string, Type>();
             assemblies_ = AppDomain.CurrentDomain.GetAssemblies();
         }
 
@@ -44,7 +45,7 @@ namespace Ixdara.Common
                 Type type = assembly.GetType(typeName);
                 if (type != null)
                 {
-                    types_.Add(typeName, type);
+                    types_[typeName] = type;
                     return types_[typeName];
                 }
             }
@@ -157,7 +158,8 @@ namespace Ixdara.Common
                     }
                     catch
                     {
-                        root_ = default(T);
+                        RecoverFiles();
+                        LoadRoot();
                         throw;
                     }
                 }
@@ -258,6 +260,10 @@ namespace Ixdara.Common
             {
                 ThrowOnDisposed();
 
+                if (commit_)
+                {
+                    throw new InvalidOperationException("transaction is already committed");
+                }
                 if (!readOnly_)
                 {
                     commit_ = true;

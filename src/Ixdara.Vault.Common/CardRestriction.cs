@@ -35,7 +35,7 @@ namespace Ixdara.Vault.Common
                 {
                     throw new ArgumentException("prefix must have between 1 to 6 digits");
                 }
-                prefix_ = value;
+                prefix_ = value.Trim();
             }
         }
 

@@ -140,7 +140,10 @@ namespace Ixdara.Vault.Common
 		/// <param name="value">CurrencyAmount value</param>
 		public void SetField(string name, CurrencyAmount value)
 		{
-			fields_[name] = value;
+			if (value != null)
+			{
+				fields_[name] = value;
+			}
 		}
 
 		/// <summary>
@@ -150,7 +153,10 @@ namespace Ixdara.Vault.Common
 		/// <param name="value">SaleItem value</param>
 		public void SetField(string name, SaleItem value)
 		{
-			fields_[name] = value;
+			if (value != null)
+			{
+				fields_[name] = value;
+			}
 		}
 
 		/// <summary>
@@ -219,6 +225,7 @@ namespace Ixdara.Vault.Common
 		/// </summary>
 		/// <param name="stream">the stream object</param>
 		/// <exception cref="IOException">underlying stream exception</exception>
+		/// <exception cref="ArgumentException">a field's name or value takes more than 65535 bytes</exception>
 		public void Write(Stream stream)
 		{
 			stream.Write(IntegerEncoder.Encode(fields_.Count, 2, NumberEncoding.MSB).Bytes, 0, 2);
@@ -306,7 +313,12 @@ namespace Ixdara.Vault.Common
 
 		public override int GetHashCode()
 		{
-			return ToString().GetHashCode();
+			int hash = 0;
+			foreach (KeyValuePair<string,object> kvp in fields_)
+			{
+				hash ^= kvp.Key.GetHashCode() ^ kvp.Value.GetHashCode();
+			}
+			return hash;
 		}
 
 		/// <summary>
@@ -526,6 +538,10 @@ namespace Ixdara.Vault.Common
 		private ByteArray BuildField(string name, byte type, ByteArray valBuffer)
 		{
 			ByteArray nameBuffer = StringEncoder.Encode(name, System.Text.Encoding.Unicode);
+			if (nameBuffer.Count > ushort.MaxValue || valBuffer.Count > ushort.MaxValue)
+			{
+				throw new ArgumentException("field is too long to write", name);
+			}
 			ByteArray field = new ByteArray(nameBuffer.Count + 5 + valBuffer.Count);
 			field[0] = type;
 			IntegerEncoder.Encode(nameBuffer.Count, 2,     NumberEncoding.MSB).CopyInto(field, 2, 0, 1);

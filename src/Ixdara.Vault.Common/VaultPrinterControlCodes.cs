@@ -13,12 +13,12 @@ namespace Ixdara.Vault.Common
 
         public void AddToConfig(Dictionary<string, string> config)
         {
-            config.Add("Printer.StatusEnquiryCommand", new GardaZo.POD.ByteArray(StatusEnquiryCommand).ToString());
-            config.Add("Printer.BeginPrintJobCommand", new GardaZo.POD.ByteArray(BeginPrintJobCommand).ToString());
-            config.Add("Printer.EndPrintJobCommand", new GardaZo.POD.ByteArray(EndPrintJobCommand).ToString());
-            config.Add("Printer.CoverOpenMask", CoverOpenMask.ToString());
-            config.Add("Printer.PaperOutMask", PaperOutMask.ToString());
-            config.Add("Printer.ExpectedStatus", ExpectedStatus.ToString());
+            config["Printer.StatusEnquiryCommand"] = new GardaZo.POD.ByteArray(StatusEnquiryCommand).ToString();
+            config["Printer.BeginPrintJobCommand"] = new GardaZo.POD.ByteArray(BeginPrintJobCommand).ToString();
+            config["Printer.EndPrintJobCommand"] = new GardaZo.POD.ByteArray(EndPrintJobCommand).ToString();
+            config["Printer.CoverOpenMask"] = CoverOpenMask.ToString();
+            config["Printer.PaperOutMask"] = PaperOutMask.ToString();
+            config["Printer.ExpectedStatus"] = ExpectedStatus.ToString();
         }
     }
 }

@@ -351,9 +351,9 @@ namespace Ixdara.Vault.POSInterface
 
 		private void Initialise(string posIdentifier, string laneIdentifier, PrintHandler printHandler, ExtendedPrintHandler extendedPrintHandler, SessionConfiguration configuration, VaultSessionOpenHandler completionHandler)
 		{ lock(mutex_)
-		  { try
+		  { if (taskpool_ != null) { throw new InvalidOperationException("already open"); }
+		    try
 			  { // Validate ...
-			    if (taskpool_ != null) { throw new InvalidOperationException("already open"); }
 					taskpool_ = new TaskPool(1, "VaultSessionAsync");
 				  if (!ValidationServices.IsPOSIDValid(posIdentifier))   { throw new ArgumentException("POS ID must be 8 characters or less", "posIdentifier"); }
 				  if (!ValidationServices.IsLaneIDValid(laneIdentifier)) { throw new ArgumentException("Lane ID must be 40 characters or less", "laneIdentifier"); }

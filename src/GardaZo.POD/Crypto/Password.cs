@@ -22,8 +22,10 @@ namespace GardaZo.POD.Crypto
         {
             if (salt == null)
                 salt = new ByteArray(8, 0);
-            Rfc2898DeriveBytes m = new Rfc2898DeriveBytes(password, salt.Bytes, iterations);
-            return new ByteArray(m.GetBytes(keyLength));
+            using (Rfc2898DeriveBytes m = new Rfc2898DeriveBytes(password, salt.Bytes, iterations))
+            {
+                return new ByteArray(m.GetBytes(keyLength));
+            }
         }
 
         /// <summary>

@@ -187,7 +187,14 @@ namespace GardaZo.POD.Logging
 		
 		~TextFileAppender()
 		{
-			CloseCurrentFile();
+			try
+			{
+				CloseCurrentFile();
+			}
+			catch (ObjectDisposedException)
+			{
+				// the file may be finalized first; it has been flushed line by line
+			}
 		}
 		
 		protected override void OnStop()
@@ -294,7 +301,7 @@ namespace GardaZo.POD.Logging
 		
 		private void DeleteOldFiles()
 		{
-			string[] fileNames = Directory.GetFiles(logDirectory_, "*.log.txt", SearchOption.TopDirectoryOnly);
+			string[] fileNames = Directory.GetFiles(logDirectory_, logName_ + "-*.log.txt", SearchOption.TopDirectoryOnly);
 			
 			foreach(string fileName in fileNames)
 			{

@@ -57,7 +57,7 @@ namespace GardaZo.POD.Streams
 
         public override int ReadTimeout
         {
-            get { return (int)readTimeout_.TotalMilliseconds; }
+            get { return readTimeout_ == TimeSpan.MaxValue ? Timeout.Infinite : (int)readTimeout_.TotalMilliseconds; }
             set
             {
                 readTimeout_ = TimeSpan.FromMilliseconds(value);
@@ -70,7 +70,7 @@ namespace GardaZo.POD.Streams
 
         public override int WriteTimeout
         {
-            get { return (int)writeTimeout_.TotalMilliseconds; }
+            get { return writeTimeout_ == TimeSpan.MaxValue ? Timeout.Infinite : (int)writeTimeout_.TotalMilliseconds; }
             set
             {
                 writeTimeout_ = TimeSpan.FromMilliseconds(value);

@@ -115,6 +115,8 @@ namespace Ixdara.Common.Controls
 
             regions = graphics.MeasureCharacterRanges(text, font, rect, format);
             rect = regions[0].GetBounds(graphics);
+            regions[0].Dispose();
+            format.Dispose();
 
             return new SizeF(rect.Width, rect.Height);
         }
@@ -195,7 +197,8 @@ namespace Ixdara.Common.Controls
             }
 
             e.Graphics.DrawString(displayText_, messageFont_,
-                new SolidBrush(Color.Black), drawArea, format);
+                Brushes.Black, drawArea, format);
+            format.Dispose();
 
             if (scrollPanel_.Visible == true)
             {
@@ -207,6 +210,7 @@ namespace Ixdara.Common.Controls
                     outline.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
                     e.Graphics.DrawRectangle(outline, new Rectangle(0, 0,
                         this.ClientSize.Width - 1, this.ClientSize.Height - 1));
+                    outline.Dispose();
                 }
             }
             else

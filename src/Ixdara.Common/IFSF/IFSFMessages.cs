@@ -648,7 +648,8 @@ namespace Ixdara.Common.IFSF
                 {
                     fileElement.SetAttribute("Filename", value.Filename);
                     fileElement.SetAttribute("Timestamp", value.Timestamp.ToString("s"));
-                    fileElement.SetAttribute("CRC", PODEncoding.Hex.GetString(IntegerEncoder.Encode((UInt32)value.FileCRC, 4, NumberEncoding.MSB)));
+                    if (value.FileCRC != null)
+                        fileElement.SetAttribute("CRC", PODEncoding.Hex.GetString(IntegerEncoder.Encode((UInt32)value.FileCRC, 4, NumberEncoding.MSB)));
                     fileElement.SetAttribute("Size", value.FileSize.ToString());
                 }
                 blockElement.SetAttribute("Index", (value.BlockIndex + 1).ToString());

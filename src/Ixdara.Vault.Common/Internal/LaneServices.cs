@@ -43,10 +43,12 @@ namespace Ixdara.Vault.Common.Internal
                 using(FileStream stream = File.Create(Path.Combine(GetLaneRoot(laneID), 
                     "Adapter", "Versions", timeStampString, "Zalledex.Vault.Utils2.dll")))
                 {
-                    SHA1CryptoServiceProvider cryptoService = new SHA1CryptoServiceProvider();
-                    GardaZo.POD.ByteArray hash = new GardaZo.POD.ByteArray(
-                        cryptoService.ComputeHash(Encoding.UTF8.GetBytes(strToWrite)));
-                    stream.Write(hash.Bytes, 0, hash.Count);
+                    using(SHA1CryptoServiceProvider cryptoService = new SHA1CryptoServiceProvider())
+                    {
+                        GardaZo.POD.ByteArray hash = new GardaZo.POD.ByteArray(
+                            cryptoService.ComputeHash(Encoding.UTF8.GetBytes(strToWrite)));
+                        stream.Write(hash.Bytes, 0, hash.Count);
+                    }
                     stream.Close();
                 }
 

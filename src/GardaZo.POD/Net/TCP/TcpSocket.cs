@@ -62,10 +62,12 @@ namespace GardaZo.POD.Net.TCP
 					
 					if (pollTimeout >= TimeSpan.Zero)
 					{
+						WaitHandle handle;
 						lock(lockObject_)
 						{
-							asyncResult_.AsyncWaitHandle.WaitOne(pollTimeout, false);
+							handle = asyncResult_.AsyncWaitHandle;
 						}
+						handle.WaitOne(pollTimeout, false);
 					}
 				}
 				

@@ -186,13 +186,15 @@ namespace GardaZo.POD.Net.TCP
         {
             try
             {
-                // NOTE: it is possible for this thread to wakeup and successfully
-                // restart the listener after dispose has been called - in that
-                // case an exception will be thrown which we catch below.
+                // NOTE: it is possible for this thread to wakeup after dispose
+                // has been called - in that case the listener is not restarted.
                 Thread.Sleep(TimeSpan.FromSeconds(3.0));
                 lock (LifetimeMutex)
                 {
-                    Restart();
+                    if (false == Disposed)
+                    {
+                        Restart();
+                    }
                 }
             }
             catch (Exception e)
@@ -200,7 +202,10 @@ namespace GardaZo.POD.Net.TCP
                 logger_.LogError("Failed to restart listener ({0}).",
                     e.Message);
 
-                ThreadPool.QueueUserWorkItem(QueuedRestart);
+                if (false == Disposed)
+                {
+                    ThreadPool.QueueUserWorkItem(QueuedRestart);
+                }
             }
         }
 

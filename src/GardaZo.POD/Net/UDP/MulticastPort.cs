@@ -161,9 +161,9 @@ namespace GardaZo.POD.Net.UDP
                 throw new ArgumentOutOfRangeException("timeout", "must be at least 0");
             }
 
-            if (buffer_.Count < maxBytes)
+            lock (LifetimeMutex)
             {
-                lock (LifetimeMutex)
+                if (buffer_.Count < maxBytes)
                 {
                     buffer_ = new ByteArray(maxBytes);
                 }
@@ -171,6 +171,7 @@ namespace GardaZo.POD.Net.UDP
 
             DateTime start = RealTimeClock.Now;
             int bytesReceived = 0;
+            ByteArray datagram = null;
 
             int pollInterval = 100000; // 0.1 seconds
 
@@ -188,7 +189,8 @@ namespace GardaZo.POD.Net.UDP
 
                     if (socket_.Poll(pollInterval, SelectMode.SelectRead))
                     {
-                        bytesReceived = socket_.Receive(buffer_.Bytes);
+                        bytesReceived = socket_.Receive(buffer_.Bytes, maxBytes, SocketFlags.None);
+                        datagram = buffer_.SubArray(0, bytesReceived);
                     }
                 }
             }
@@ -196,7 +198,7 @@ namespace GardaZo.POD.Net.UDP
 
             if (bytesReceived > 0)
             {
-                return buffer_.SubArray(0, bytesReceived);
+                return datagram;
             }
 
             return null;
