@@ -148,19 +148,7 @@ namespace Ixdara.Vault.POSInterface.Tests
         public void AListenerDisposedBeforeItsRestartStaysClosed()
         {
             int port = listener_.Address.Port;
-            FailureAppender appender = new FailureAppender();
-            LogStream.POD.RegisterAppender(appender);
-            GardaZo.POD.Testing.Exceptions.EndAccept.Simulator.Armed = true;
-            try
-            {
-                Connect();
-                Assert.True(appender.Logged.WaitOne(TimeSpan.FromSeconds(10)));
-            }
-            finally
-            {
-                GardaZo.POD.Testing.Exceptions.EndAccept.Simulator.Armed = false;
-                LogStream.POD.DeregisterAppender(appender);
-            }
+            FailAnAccept(GardaZo.POD.Testing.Exceptions.EndAccept.Simulator);
 
             listener_.Dispose();
             Thread.Sleep(TimeSpan.FromSeconds(4));
@@ -181,13 +169,11 @@ namespace Ixdara.Vault.POSInterface.Tests
             }
         }
 
-        [Theory]
-        [InlineData("BeginAccept")]
-        [InlineData("EndAccept")]
-        public void AFailedAcceptIsLoggedAndTheListenerRestarts(string point)
+        /// <summary>
+        /// Connects with the simulator armed and waits until the listener logs the failed accept.
+        /// </summary>
+        private void FailAnAccept(ExceptionSimulator simulator)
         {
-            ExceptionSimulator simulator = point == "BeginAccept"
-                ? GardaZo.POD.Testing.Exceptions.BeginAccept.Simulator : GardaZo.POD.Testing.Exceptions.EndAccept.Simulator;
             FailureAppender appender = new FailureAppender();
             LogStream.POD.RegisterAppender(appender);
             simulator.Armed = true;
@@ -201,6 +187,15 @@ namespace Ixdara.Vault.POSInterface.Tests
                 simulator.Armed = false;
                 LogStream.POD.DeregisterAppender(appender);
             }
+        }
+
+        [Theory]
+        [InlineData("BeginAccept")]
+        [InlineData("EndAccept")]
+        public void AFailedAcceptIsLoggedAndTheListenerRestarts(string point)
+        {
+            FailAnAccept(point == "BeginAccept"
+                ? GardaZo.POD.Testing.Exceptions.BeginAccept.Simulator : GardaZo.POD.Testing.Exceptions.EndAccept.Simulator);
 
             DateTime until = DateTime.UtcNow.AddSeconds(20);
             int before = accepted_.Count;
